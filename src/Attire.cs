@@ -110,7 +110,7 @@ public static class Attire
     /// <summary>One token per colour; missing or non-numeric ones repeat the first.</summary>
     static string[] Tokens(string rest)
     {
-        var t = rest.Split('/', StringSplitOptions.TrimEntries);
+        var t = rest.Split('/').Select(x => x.Trim()).ToArray();
         var E = new string[Colours];
         for (var c = 0; c < Colours; c++)
             E[c] = (t.Length == 1 || c >= t.Length || Lead(t[c]) == 0) ? t[0] : t[c];
@@ -122,7 +122,7 @@ public static class Attire
     /// so Apply updates the first and Current keeps the last.
     /// </summary>
     static List<(int slot, string rest)> Entries(string v) =>
-        v.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        v.Split(',').Select(e => e.Trim()).Where(e => e.Length > 0)
          .Select(e => (i: e.IndexOf('='), e))
          .Where(x => x.i > 0 && int.TryParse(x.e[..x.i].Trim(), out _))
          .Select(x => (int.Parse(x.e[..x.i].Trim()), x.e[(x.i + 1)..].Trim()))

@@ -60,8 +60,8 @@ public static class BugReport
         {
             // The home path is replaced before the user name, in both slash styles, so full paths
             // keep a readable shape.
-            s = s.Replace(home, @"C:\Users\<user>", StringComparison.OrdinalIgnoreCase);
-            s = s.Replace(home.Replace('\\', '/'), "C:/Users/<user>", StringComparison.OrdinalIgnoreCase);
+            s = Regex.Replace(s, Regex.Escape(home), @"C:\Users\<user>", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, Regex.Escape(home.Replace('\\', '/')), "C:/Users/<user>", RegexOptions.IgnoreCase);
         }
         var user = Environment.UserName;
         if (user.Length >= 3) // very short names like "al" would redact random words

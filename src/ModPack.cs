@@ -248,7 +248,7 @@ public static class ModPack
             {
                 // The previous line is captured per key before the pack's line replaces it.
                 rec.TomlBefore[key] = toml.GetLine(key);
-                toml.Set(key, line);
+                toml.SetLine(key, line);
             }
             toml.Save();
             // Uninstall compares against this hash to tell whether the user edited config.toml
@@ -627,7 +627,7 @@ public static class ModPack
         { Directory.Delete(dir); dir = Path.GetDirectoryName(dir)!; }
     }
     public static string Sha1Hex(byte[] b) => Convert.ToHexString(SHA1.HashData(b)).ToLowerInvariant();
-    private static string Sha1File(string p, CancellationToken ct)
+    internal static string Sha1File(string p, CancellationToken ct)
     {
         using var f = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
         using var h = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);

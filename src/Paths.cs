@@ -3,10 +3,10 @@ namespace TalnoTra;
 public static class Paths
 {
     /// <summary>
-    /// Every other path hangs off the launcher's own folder. AppContext.BaseDirectory is used only
-    /// when ProcessPath is null.
+    /// Every other path hangs off the launcher's own folder (the running exe's). AppContext.BaseDirectory is
+    /// used only when the exe's location is unknown.
     /// </summary>
-    public static readonly string Root = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+    public static readonly string Root = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()?.Location) ?? AppContext.BaseDirectory;
 
     public static string Game => Path.Combine(Root, "game");
     public static string Assets => Path.Combine(Game, "assets");

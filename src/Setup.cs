@@ -81,7 +81,7 @@ public static class Setup
                 // folder.
                 string titleId = Path.GetFileName(p);
                 pkg.Extract(Path.Combine(Paths.Dlc, titleId));
-                Costumes.WriteHeader(titleId);
+                Costumes.WriteHeader(titleId, null);
                 imported++;
             }
             catch (InvalidDataException e) when (e.Message == "not an STFS package")

@@ -20,7 +20,7 @@ public static class Updater
 {
     public const string Repo = "melraren/RumbleRosesReX";
     public const string ReleasesPage = $"https://github.com/{Repo}/releases/latest";
-    const string Api = $"https://api.github.com/repos/{Repo}/releases/latest";
+    static string Api => Environment.GetEnvironmentVariable("TORRINIX_RELEASES_API") ?? $"https://api.github.com/repos/{Repo}/releases/latest";
     public const string LauncherName = "TORRINIX Launcher.exe";
 
     static readonly Regex GameZip = new(@"^TORRINIX-Recomp-[\w.\-]+\.zip$", RegexOptions.IgnoreCase);
@@ -35,7 +35,7 @@ public static class Updater
     {
         var h = new HttpClient { Timeout = timeout };
         // GitHub's API rejects requests without a User-Agent.
-        h.DefaultRequestHeaders.UserAgent.ParseAdd("TORRINIX-Launcher/" + AppVersion.Current);
+        h.DefaultRequestHeaders.UserAgent.ParseAdd("TORRINIX-Launcher/" + AppVersion.Launcher);
         return h;
     }
 
@@ -91,9 +91,9 @@ public static class Updater
             // Falls back to the size listed in the release. If both are 0, no progress is reported
             // until the end.
             long total = resp.Content.Headers.ContentLength ?? a.Size;
-            await using Stream src = await resp.Content.ReadAsStreamAsync(ct);
+            using Stream src = await resp.Content.ReadAsStreamAsync(ct);
             // Writing to ".part" means an interrupted download never sits under the final name.
-            await using FileStream dst = File.Create(path + ".part");
+            using FileStream dst = File.Create(path + ".part");
             byte[] buf = new byte[64 * 1024];
             long done = 0;
             int n;
@@ -191,7 +191,7 @@ public static class Updater
         // prefix "TORRINIX-Recomp-1.6/", and a zip with no wrapping folder gives "".
         string prefix = anchor[..^"game/rumble_roses_xx.exe".Length];
 
-        string me = Environment.ProcessPath ?? "";
+        string me = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? "";
         var jobs = new List<(ZipArchiveEntry e, string rel, string dst)>();
         foreach (ZipArchiveEntry e in zip.Entries)
         {
@@ -354,7 +354,7 @@ public static class Updater
     {
         var log = new List<string>
         {
-            $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {string.Join(' ', args)} (installed v{AppVersion.Installed}, launcher v{AppVersion.Current})",
+            $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {string.Join(' ', args)} (installed v{AppVersion.Installed}, launcher v{AppVersion.Launcher})",
         };
         int code = 0;
         try

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace TalnoTra.Tabs;
 
 // --- flat-button base: per-button palettes, rounded corners, flat colours ----------
-public enum BtnKind { Secondary, Primary, Play }
+public enum BtnKind { Secondary, Primary, Play, Normal = Secondary, Active = Primary }
 
 public class FlatButton : Button
 {
@@ -319,8 +319,9 @@ public class DarkCombo : ComboBox
         // before the custom paint.
         if (m.Msg == WM_ERASEBKGND) { m.Result = (IntPtr)1; return; }
         // WM_PAINT must be answered WITH painting (BeginPaint/EndPaint). Without this the
-        // native control repaints over us and the box renders white on repaint.
-        if (m.Msg == WM_PAINT && m.WParam == IntPtr.Zero)
+        // native control repaints over us and the box renders white on repaint. Mono (no user32
+        // painting) draws the control itself.
+        if (m.Msg == WM_PAINT && m.WParam == IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             var dc = BeginPaint(Handle, out var ps);
             try

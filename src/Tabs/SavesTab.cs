@@ -125,7 +125,7 @@ public class SavesTab : ILauncherTab
     {
         try
         {
-            var saves = ModPack.FindSaves(profileOnly: true);
+            var saves = ModPack.FindSaves();
             if (saves.Count == 0)
             { info.Text = "No savegame.txt yet. Start the game, save once in the game, then quit."; return; }
 
@@ -219,7 +219,7 @@ public class SavesTab : ILauncherTab
             if (Process.GetProcessesByName("rumble_roses_xx").Length > 0)
                 return "Close the game first.";
             // Unlike CheckSaves, this takes every save found, not only the profile ones.
-            var saves = ModPack.FindSaves(false);
+            var saves = ModPack.FindSaves(all: true);
             if (saves.Count == 0) return "No savegame.txt found. Start the game once and save.";
             string? backup = null;
             int ok = 0, already = 0, skipped = 0;
