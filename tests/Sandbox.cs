@@ -78,3 +78,42 @@ public class Sandbox : IDisposable
         return (p.ExitCode, output + err.Result);
     }
 }
+
+public static class Ui
+{
+    /// <summary>The first control under root of type T that matches.</summary>
+    public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (c is T t && (match == null || match(t))) return t;
+            if (FindOrNull(c, match) is T inner) return inner;
+        }
+        throw new InvalidOperationException("no such control");
+    }
+
+    static T? FindOrNull<T>(Control root, Func<T, bool>? match) where T : Control
+    {
+        try { return Find(root, match); } catch (InvalidOperationException) { return null; }
+    }
+
+    public static void Click(Control root, string text) => Find<Button>(root, b => b.Text == text).PerformClick();
+
+    /// <summary>Runs the action while every dark message box that opens is answered with its first button (OK / Yes).</summary>
+    public static List<string> Answering(Action action)
+    {
+        var seen = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.OfType<TalnoTra.Tabs.DarkBox>().ToList())
+            {
+                seen.Add(string.Join("\n", Find<Control>(box).Parent!.Controls.Cast<Control>().Select(c => c.Text)));
+                ((Button)box.AcceptButton).PerformClick();
+            }
+        };
+        timer.Start();
+        action();
+        return seen;
+    }
+}
