@@ -108,7 +108,7 @@ public static class Ui
         {
             foreach (var box in Application.OpenForms.OfType<TalnoTra.Tabs.DarkBox>().ToList())
             {
-                seen.Add(string.Join("\n", Find<Control>(box).Parent!.Controls.Cast<Control>().Select(c => c.Text)));
+                seen.Add(Find<Label>(box).Text);
                 ((Button)box.AcceptButton).PerformClick();
             }
         };
