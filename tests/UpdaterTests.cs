@@ -88,6 +88,22 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void AnOlderLauncherInTheReleaseIsKeptOut()
+    {
+        using var sandbox = new Sandbox();
+        Sandbox.Lay();
+        var zip = Path.Combine(Sandbox.Work(), "TORRINIX-Recomp-1.8.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            z.CreateEntryFromFile(Paths.GameExe, "TORRINIX-Recomp-1.8/game/rumble_roses_xx.exe");
+            z.CreateEntryFromFile(Paths.GameExe, "TORRINIX-Recomp-1.8/" + Updater.LauncherName);   // file version 1.0
+        }
+        var launcher = File.ReadAllBytes(Path.Combine(Paths.Root, Updater.LauncherName));
+        Assert.Contains("kept TORRINIX Launcher.exe 1.5.0.0 (release has 1.0.0.0)", Updater.Apply(zip, "v1.8").Log);
+        Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(Paths.Root, Updater.LauncherName)));
+    }
+
+    [Fact]
     public void RepairAddsAMissingLateFileOncePerVersion()
     {
         using var sandbox = new Sandbox();
