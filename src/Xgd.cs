@@ -124,9 +124,8 @@ public sealed class Xgd : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             if (!(repair && File.Exists(target) && new FileInfo(target).Length == e.Size && ModPack.Sha1File(target, ct) == Sha1(e)))
             {
-                using var o = File.Create(target + ".part");
-                Copy(e, (b, n) => o.Write(b, 0, n), ct);
-                o.Dispose();
+                using (var o = File.Create(target + ".part"))
+                    Copy(e, (b, n) => o.Write(b, 0, n), ct);
                 File.Move(target + ".part", target, true);
             }
             done += e.Size;
