@@ -5,8 +5,8 @@ public class AttireTests
         Directory.CreateDirectory(Attire.Dir);
         File.WriteAllText(Path.Combine(Attire.Dir, "attire.json"),
             "{\"divas\":[{\"edit\":1,\"name\":\"Reiko\",\"default\":501}],\"costumes\":[" +
-            string.Join(",", Enumerable.Range(501, 5).Select(i => $"{{\"id\":{i},\"edit\":1,\"label\":\"Outfit {i}\"}}")) + "]}");
-        foreach (var id in Enumerable.Range(501, 5))
+            string.Join(",", Enumerable.Range(501, 6).Select(i => $"{{\"id\":{i},\"edit\":{(i < 506 ? 1 : 2)},\"label\":\"Outfit {i}\"}}")) + "]}");
+        foreach (var id in Enumerable.Range(501, 6))
         {
             Directory.CreateDirectory(Path.Combine(Paths.Dlc, "RRXXMOD0" + id, "e" + id));
             File.WriteAllText(Path.Combine(Paths.Dlc, "RRXXMOD0" + id, "cos.dat"), id.ToString());
@@ -25,9 +25,10 @@ public class AttireTests
         form.Controls.Add(tab.View);
         form.Show();
         tab.OnShown();
+        void Pick(string label) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(Ui.Find<Panel>(tab.View, p => p.Controls.Count == 1 && p.Controls[0].Controls.OfType<Label>().Any(l => l.Text == label)), [EventArgs.Empty]);
         Ui.Click(tab.View, "Colour 2");
-        var card = Ui.Find<Panel>(tab.View, p => p.Controls.Count == 1 && p.Controls[0].Controls.OfType<Label>().Any(l => l.Text == "Outfit 504"));
-        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(card, [EventArgs.Empty]);
+        Pick("Outfit 504");
         Assert.Contains("1 change(s)", Ui.Find<Label>(tab.View, l => l.Text.Contains("press Apply")).Text);
         Ui.Click(tab.View, "Apply");
 
@@ -41,6 +42,12 @@ public class AttireTests
         Ui.Click(tab.View, "Reset all to default");
         Ui.Click(tab.View, "Apply");
         Assert.Equal("1=501/504/501/501", new Toml().Get(Attire.Key));   // colour 1 was the default already
+
+        Ui.Find<ListBox>(tab.View).SelectedIndex = 1;                     // slot 2 has one outfit of its own: it borrows slot 1's
+        Ui.Find<CheckBox>(tab.View).Checked = true;
+        Pick("Outfit 503");
+        Ui.Click(tab.View, "Apply");
+        Assert.Equal("1=501/504/501/501, 2=503", new Toml().Get(Attire.Key));
     }
 
     [Fact]

@@ -81,7 +81,8 @@ public class SetupTests
         Assert.False(Directory.Exists(Paths.Game));
     }
 
-    /// <summary>A made package: sub/big.bin over blocks 1 and 3 (chained by the hash table), a.txt consecutive in block 2.</summary>
+    /// <summary>A made package: sub/big.bin over blocks 1 and 3 (chained by the hash table), a.txt consecutive in block 2,
+    /// an unused slot in the file table.</summary>
     static void Package(string path, uint contentType, byte[] big)
     {
         var p = new byte[0x1000 + 6 * 0x1000];                        // header, two hash-table copies, four data blocks
@@ -99,9 +100,9 @@ public class SetupTests
             p[o + 0x32] = (byte)(parent >> 8); p[o + 0x33] = (byte)parent;
             Sandbox.SetBE(p, (int)o + 0x34, (uint)size);
         }
-        Entry(0, "sub", 0x80, 0, 0xFFFF, 0);
-        Entry(1, "big.bin", 0, 1, 0, big.Length);
-        Entry(2, "a.txt", 0x40, 2, 0xFFFF, 5);
+        Entry(0, "a.txt", 0x40, 2, 0xFFFF, 5);                          // slot 1 unused: parents still count it
+        Entry(2, "sub", 0x80, 0, 0xFFFF, 0);
+        Entry(3, "big.bin", 0, 1, 2, big.Length);
         Array.Copy(big, 0, p, Block(1), 0x1000);
         Array.Copy(big, 0x1000, p, Block(3), big.Length - 0x1000);
         Encoding.ASCII.GetBytes("hello").CopyTo(p, Block(2));
@@ -124,5 +125,35 @@ public class SetupTests
         Assert.Equal("hello", File.ReadAllText(Path.Combine(Paths.Dlc, "DLCPACK1", "a.txt")));
         Assert.True(File.Exists(Path.Combine(Paths.DlcHeaders, "DLCPACK1.header")));
         Assert.False(Directory.Exists(Path.Combine(Paths.Dlc, "THEME1")));
+    }
+
+    [Fact]
+    public void StfsReadsBlocksPastTheSecondLevelTables()
+    {
+        using var sandbox = new Sandbox();
+        var path = Path.Combine(Sandbox.Work(), "FAR");
+        var data = PackBuilder.Pattern(0x1003);
+        using (var f = new FileStream(path, FileMode.Create))
+        {
+            // One copy of each table: data block 28,899 sits at block 29,070, then the level-2, level-1 and level-0 tables,
+            // data block 28,900 at 29,074 and 28,901 at 29,075.
+            f.SetLength(0x1000 + 29076L * 0x1000);
+            void At(long block, int o, params byte[] b) { f.Position = 0x1000 + block * 0x1000 + o; f.Write(b, 0, b.Length); }
+            var h = new byte[0x384];
+            Encoding.ASCII.GetBytes("CON ").CopyTo(h, 0);
+            Sandbox.SetBE(h, 0x340, 0x400);
+            Sandbox.SetBE(h, 0x344, 2);
+            h[0x37B] = 1; h[0x37C] = 1;                                 // one table copy, one file-table block (block 0)
+            f.Write(h, 0, h.Length);
+            At(1, 0, Encoding.ASCII.GetBytes("far.bin"));
+            At(1, 0x28, 7);
+            At(1, 0x2F, 0xE4, 0x70);                                     // first block 28,900
+            At(1, 0x32, 0xFF, 0xFF, 0, 0, 0x10, 0x03);                   // no parent, 0x1003 bytes
+            At(29073, 0x15, 0, 0x70, 0xE5);                              // block 28,900's next block: 28,901
+            At(29074, 0, data.Take(0x1000).ToArray());
+            At(29075, 0, data.Skip(0x1000).ToArray());
+        }
+        using (var pkg = new Stfs(path)) pkg.Extract(Sandbox.Work("far"));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(Sandbox.Work("far"), "far.bin")));
     }
 }

@@ -175,8 +175,8 @@ namespace TalnoTra.Tabs
         List<Attire.Outfit> Own(Attire.Slot s)
             => outfits.Where(o => o.Edit == s.Edit || o.Edit == 0 && o.FromMod).ToList();
 
-        /// <summary>The game keeps 4 costumes per slot, but a slot with more gives you extra ones.</summary>
-        bool Editable(Attire.Slot s) => Own(s).Count > 4;
+        /// <summary>The game keeps 4 costumes per slot, but a slot with more, or one borrowing from the others, gives you extra ones.</summary>
+        bool Editable(Attire.Slot s) => Own(s).Count > 4 || showAll.Checked;
 
         void DrawDiva(object? sender, DrawItemEventArgs e)
         {

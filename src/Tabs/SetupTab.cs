@@ -60,10 +60,10 @@ public class SetupTab : ILauncherTab
     {
         using var d = new FolderBrowserDialog { Description = "Choose the folder with your DLC packages" };
         if (d.ShowDialog() != DialogResult.OK) return;
-        await Run((p, ct) => string.Join("\n", Setup.ImportDlc(d.SelectedPath, p, ct)));
+        await Run((p, ct) => string.Join("\n", Setup.ImportDlc(d.SelectedPath, p, ct)), "Cancelled. Choose the DLC folder again to finish the import.");
     }
 
-    async Task Run(Func<IProgress<(string, double)>, CancellationToken, string> work)
+    async Task Run(Func<IProgress<(string, double)>, CancellationToken, string> work, string cancelled = "Cancelled. Choose your ISO again to finish the import.")
     {
         cts = new CancellationTokenSource();
         isoBtn.Enabled = dlcBtn.Enabled = false;
@@ -76,7 +76,7 @@ public class SetupTab : ILauncherTab
             current.Text = p.Name;
         });
         try { status.Text = await Task.Run(() => work(progress, cts.Token)); }
-        catch (OperationCanceledException) { status.Text = "Cancelled. Choose your ISO again to finish the import."; }
+        catch (OperationCanceledException) { status.Text = cancelled; }
         catch (Exception e) { status.Text = e.Message; }
         finally
         {
