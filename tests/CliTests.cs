@@ -53,8 +53,9 @@ public class CliTests
         var dir = Sandbox.CopyLauncher("bug");
         var (code, output) = Sandbox.Run(dir, "--bug-report", Path.Combine(dir, "out"));
         Assert.Equal(0, code);
-        Assert.True(File.Exists(output.Trim()));
-        Assert.StartsWith(Path.Combine(dir, "out", "TORRINIX-bug-report-"), output.Trim());
+        var zip = output.Trim().Split('\n').Last().Trim();            // Mono may warn first ("Could not set X locale modifiers")
+        Assert.True(File.Exists(zip));
+        Assert.StartsWith(Path.Combine(dir, "out", "TORRINIX-bug-report-"), zip);
     }
 
     [Fact]
