@@ -108,7 +108,8 @@ public static class Costumes
                 actions.Add($"{m.Name}: on (costume {st.Id})");
                 continue;
             }
-            Install(m, st.Id);
+            // A failed install is removed again, so its half-made folder never counts as installed.
+            try { Install(m, st.Id); } catch { Uninstall(st.Id); throw; }
             actions.Add($"{m.Name}: installed as costume {st.Id}");
         }
 
@@ -123,7 +124,8 @@ public static class Costumes
             {
                 if (owned.Contains(Path.GetFileName(dir))) continue;
                 var tail = Path.GetFileName(dir)[Prefix.Length..];
-                Uninstall(int.TryParse(tail, out var id) ? id : 0);
+                // A tail that isn't the plain slot number (letters, leading zeros) names no slot: the folder itself goes.
+                if (int.TryParse(tail, out var id) && id.ToString() == tail) Uninstall(id); else Directory.Delete(dir, true);
                 actions.Add("removed unowned slot " + Path.GetFileName(dir));
             }
         // Saved once at the end, which also records ids assigned above.

@@ -621,9 +621,9 @@ public static class ModPack
     {
         var root = Path.GetFullPath(Paths.Root).TrimEnd(Path.DirectorySeparatorChar);
         // Climbs toward the root, deleting only empty folders, and stops at the root or at a
-        // folder named mods or saves.
+        // folder named mods or saves, in any letter case.
         while (dir.Length > root.Length && Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()
-               && Path.GetFileName(dir) is not ("mods" or "saves"))                            // folders the game expects to exist may end empty
+               && !new[] { "mods", "saves" }.Contains(Path.GetFileName(dir), StringComparer.OrdinalIgnoreCase))   // folders the game expects to exist may end empty
         { Directory.Delete(dir); dir = Path.GetDirectoryName(dir)!; }
     }
     public static string Sha1Hex(byte[] b) => Convert.ToHexString(SHA1.HashData(b)).ToLowerInvariant();
@@ -649,23 +649,28 @@ public static class ModPack
         {
             FilePath = path;
             fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
-            var br = new BinaryReader(fs);
-            // 16 bytes is the fixed part: 8 of magic, 4 of version, 4 of header length.
-            if (fs.Length < 16 || Encoding.ASCII.GetString(br.ReadBytes(8)) != Magic) throw new InvalidDataException("This is not a mod pack (.rrxxpack) file.");
-            var ver = br.ReadInt32();
-            // Packs of this format version or older are read; newer ones are refused.
-            if (ver > Version) throw new InvalidDataException($"This pack needs a newer launcher (pack format {ver}).");
-            int hlen = br.ReadInt32();
-            // The header must fit inside the file after the fixed 16 bytes.
-            if (hlen <= 0 || hlen > fs.Length - 16) throw new InvalidDataException("The pack file is damaged (header).");
-            Head = JsonSerializer.Deserialize<Header>(br.ReadBytes(hlen), Json) ?? throw new InvalidDataException("Empty pack header.");
-            // Blob offsets count from here.
-            dataStart = 16 + hlen;
-            // The id names the record file and the backup folder, so it must be a valid file name.
-            if (string.IsNullOrWhiteSpace(Head.Id) || Head.Id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException("The pack has no valid id.");
-            // Every target path is checked when the pack is opened, before any install step.
-            foreach (var pf in Head.Files) SafeTarget(pf.Path);               // refuse packs that try to write elsewhere
-            if (Head.Save != null && !RegionsFit(Head.Save, Head.Save.Data.Len)) throw new InvalidDataException("The pack file is damaged (save regions).");
+            // A pack refused below throws from here, so the caller's using never gets the stream to close.
+            try
+            {
+                var br = new BinaryReader(fs);
+                // 16 bytes is the fixed part: 8 of magic, 4 of version, 4 of header length.
+                if (fs.Length < 16 || Encoding.ASCII.GetString(br.ReadBytes(8)) != Magic) throw new InvalidDataException("This is not a mod pack (.rrxxpack) file.");
+                var ver = br.ReadInt32();
+                // Packs of this format version or older are read; newer ones are refused.
+                if (ver > Version) throw new InvalidDataException($"This pack needs a newer launcher (pack format {ver}).");
+                int hlen = br.ReadInt32();
+                // The header must fit inside the file after the fixed 16 bytes.
+                if (hlen <= 0 || hlen > fs.Length - 16) throw new InvalidDataException("The pack file is damaged (header).");
+                Head = JsonSerializer.Deserialize<Header>(br.ReadBytes(hlen), Json) ?? throw new InvalidDataException("Empty pack header.");
+                // Blob offsets count from here.
+                dataStart = 16 + hlen;
+                // The id names the record file and the backup folder, so it must be a valid file name.
+                if (string.IsNullOrWhiteSpace(Head.Id) || Head.Id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException("The pack has no valid id.");
+                // Every target path is checked when the pack is opened, before any install step.
+                foreach (var pf in Head.Files) SafeTarget(pf.Path);               // refuse packs that try to write elsewhere
+                if (Head.Save != null && !RegionsFit(Head.Save, Head.Save.Data.Len)) throw new InvalidDataException("The pack file is damaged (save regions).");
+            }
+            catch { fs.Dispose(); throw; }
         }
 
         /// <summary>A Stream over one blob's stored bytes.</summary>

@@ -281,17 +281,19 @@ public static class Updater
             res.Log.Add("ERROR: " + ex.Message + " - restoring the old files");
             // Rollback runs in reverse order, and each step has its own try, so one failed delete
             // or move doesn't stop the remaining files from being restored.
+            bool restored = true;
             for (int j = done.Count - 1; j >= 0; j--)
             {
                 var (dst, bak) = done[j];
                 try { if (File.Exists(dst + ".new")) File.Delete(dst + ".new"); } catch { }
                 try { if (File.Exists(dst)) File.Delete(dst); } catch { }
-                try { if (bak != null && File.Exists(bak)) File.Move(bak, dst); } catch { }
+                try { if (bak != null && File.Exists(bak)) File.Move(bak, dst); }
+                catch (Exception rx) { restored = false; res.Log.Add("ERROR: could not restore " + dst + ": " + rx.Message); }
             }
             // After a rollback the old launcher is back in place, so no restart is requested.
             res.RestartExe = null;
             File.WriteAllLines(Path.Combine(backup, "update-log.txt"), res.Log);
-            throw new IOException(ex.Message + " (old files restored)", ex);
+            throw new IOException(ex.Message + (restored ? " (old files restored)" : " (some old files could not be restored: they are in " + backup + ")"), ex);
         }
 
         res.Replaced = jobs.Count;

@@ -89,5 +89,6 @@ public class CostumeTests
         using var sandbox = new Sandbox();
         Mod("a", 401, recordLength, entry);
         Assert.Contains(error, Assert.Throws<InvalidDataException>(() => Costumes.Apply(new Config(), true)).Message);
+        Assert.False(Directory.Exists(Slot(448)));                       // no half-made slot left to count as installed
     }
 }

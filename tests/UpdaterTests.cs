@@ -104,6 +104,26 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void UpdateWaitsForTheStartupRepair()
+    {
+        using var sandbox = new Sandbox();
+        Sandbox.Lay();
+        var releases = Sandbox.Work("releases");
+        Release(releases, "1.6", ("game/rumble_roses_xx.exe", "new game"));
+        using var server = Server(releases);
+        var tab = new TalnoTra.Tabs.PlayTab();
+        SynchronizationContext.SetSynchronizationContext(null);           // the tab's awaits go on in the pool, with no window loop here
+        tab.CheckForUpdates(true).Wait();
+        var silent = new TcpListener(IPAddress.Loopback, 0);              // the repair's request waits here unanswered
+        silent.Start();
+        Environment.SetEnvironmentVariable("TORRINIX_RELEASES_API", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/releases/latest");
+        var repair = tab.RepairMissing();
+        Assert.Empty(Ui.Answering(() => Ui.Click(tab.View, "Update")));
+        silent.Stop();
+        repair.Wait();
+    }
+
+    [Fact]
     public void RepairAddsAMissingLateFileOncePerVersion()
     {
         using var sandbox = new Sandbox();

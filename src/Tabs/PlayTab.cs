@@ -210,7 +210,8 @@ public class PlayTab : ILauncherTab
         // Taken into a local so a later check replacing latest can't change the release halfway
         // through this update.
         var rel = latest;
-        if (rel?.Game == null) return;
+        // An update or repair already running owns the updating flag, so this click does nothing.
+        if (rel?.Game == null || updating) return;
         if (Updater.GameRunning())
         { updInfo.Text = "Close the game first."; return; }
         if (DarkBox.Show(
