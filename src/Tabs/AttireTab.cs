@@ -226,7 +226,7 @@ namespace TalnoTra.Tabs
             head.Text = $"{s.Name}   ·   created wrestler slot {s.Edit}";
 
             var list = Own(s).Where(o => o.Edit == s.Edit)
-                             .Concat(Own(s).Where(o => o.Edit == 0 && o.FromMod && s.Edit != 0)).ToList(); // his own first, then anyone's
+                             .Concat(Own(s).Where(o => o.Edit == 0 && o.FromMod)).ToList(); // his own first, then anyone's
             // This adds exactly the outfits Own leaves out, so nothing appears twice.
             if (showAll.Checked)
                 list = list.Concat(outfits.Where(o => o.Edit != s.Edit && !(o.Edit == 0 && o.FromMod))).ToList();
