@@ -38,8 +38,8 @@ public static class Attire
         // A mod counts only when cos.dat holds an integer id and an "e<id>" folder sits beside it.
         foreach (var d in Directory.GetDirectories(Paths.Dlc, "RRXXMOD0*"))
         {
-            var catFile = System.IO.Path.Combine(d, "cos.dat");
-            if (File.Exists(catFile) && int.TryParse(File.ReadAllText(catFile).Trim(), out var id)
+            var dat = System.IO.Path.Combine(d, "cos.dat");
+            if (File.Exists(dat) && int.TryParse(File.ReadAllText(dat).Trim(), out var id)
                 && Directory.Exists(System.IO.Path.Combine(d, "e" + id)))
                 set.Add(id);
         }
@@ -111,10 +111,10 @@ public static class Attire
     static string[] Tokens(string rest)
     {
         var t = rest.Split('/').Select(x => x.Trim()).ToArray();
-        var E = new string[Colours];
+        var tokens = new string[Colours];
         for (var c = 0; c < Colours; c++)
-            E[c] = (t.Length == 1 || c >= t.Length || Lead(t[c]) == 0) ? t[0] : t[c];
-        return E;
+            tokens[c] = (t.Length == 1 || c >= t.Length || Lead(t[c]) == 0) ? t[0] : t[c];
+        return tokens;
     }
 
     /// <summary>
@@ -133,14 +133,14 @@ public static class Attire
     {
         var t = new Toml();
         var list = Entries(t.Get(Key) ?? "");
-        foreach (var (slot, E) in picks)
+        foreach (var (slot, wanted) in picks)
         {
             var i = list.FindIndex(e => e.slot == slot);
             // A new slot has all-null tokens, so every colour is written as a bare number.
             var cur = i >= 0 ? Tokens(list[i].rest) : new string?[Colours];
             var tok = new string[Colours];
             for (var c = 0; c < Colours; c++)
-                tok[c] = cur[c] is { } k && Lead(k) == E[c] ? k : E[c].ToString();
+                tok[c] = cur[c] is { } k && Lead(k) == wanted[c] ? k : wanted[c].ToString();
             // Four equal tokens collapse to one, e.g. 5,5,5,5 gives "5"; otherwise "5/7/5/5".
             var val = tok.All(x => x == tok[0]) ? tok[0] : string.Join("/", tok);
             if (i >= 0) list[i] = (slot, val); else list.Add((slot, val));

@@ -27,7 +27,7 @@ public static class BugReport
             files.Add((ShaderCache.CacheFile + ".failures.txt", "game/shader_cache.bin.failures.txt"));
         }
 
-        // info_ is declared after z, so it is disposed first and flushed before the archive is
+        // infoWriter is declared after z, so it is disposed first and flushed before the archive is
         // closed.
         using var z = ZipFile.Open(zip, ZipArchiveMode.Create);
         var info = new List<string>
@@ -47,8 +47,8 @@ public static class BugReport
             using var w = new StreamWriter(z.CreateEntry(name, CompressionLevel.Optimal).Open());
             w.Write(Scrub(sr.ReadToEnd()));
         }
-        using var info_ = new StreamWriter(z.CreateEntry("info.txt").Open());
-        info_.Write(string.Join("\n", info));
+        using var infoWriter = new StreamWriter(z.CreateEntry("info.txt").Open());
+        infoWriter.Write(string.Join("\n", info));
         return zip;
     }
 

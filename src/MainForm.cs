@@ -8,11 +8,11 @@ internal class MainForm : Form
     // preview window (screenshots): shown without taking the focus
     protected override bool ShowWithoutActivation => preview;
     // the tab host, for the screenshot tool (Tabs.Shots)
-    internal NavHost Nav => tc;
+    internal NavHost Nav => nav;
     internal IReadOnlyList<ILauncherTab> Tabs => tabs;
 
     private readonly List<ILauncherTab> tabs = [];
-    private readonly NavHost tc = new();
+    private readonly NavHost nav = new();
 
     public MainForm(bool startOnSettings, string? startTab = null, bool updated = false, bool preview = false)
     {
@@ -36,14 +36,14 @@ internal class MainForm : Form
         play.Updated += () => Text = "Rumble Roses XX Recomp - Launcher";
 
         foreach (ILauncherTab t in tabs)
-            tc.Add(t.Title, Glyph(t.Title), t.View, t is not (PlayTab or AttireTab));
-        tc.SelectedIndexChanged += (_, _) => tabs[tc.SelectedIndex].OnShown();
-        Controls.Add(tc);
+            nav.Add(t.Title, Glyph(t.Title), t.View, t is not (PlayTab or AttireTab));
+        nav.SelectedIndexChanged += (_, _) => tabs[nav.SelectedIndex].OnShown();
+        Controls.Add(nav);
         Theme.DarkScroll(this);
 
         // The current tab is refreshed because installing or removing the game changes what it can
         // show.
-        setup.InstallChanged += () => tabs[tc.SelectedIndex].OnShown();
+        setup.InstallChanged += () => tabs[nav.SelectedIndex].OnShown();
         Shown += (_, _) =>
         {
             // A preview window keeps its own tab and never starts update checks or repairs.
@@ -58,7 +58,7 @@ internal class MainForm : Form
                 int i = tabs.FindIndex(t => t.Title.Equals(startTab, StringComparison.OrdinalIgnoreCase));
                 if (i >= 0) start = i;
             }
-            tc.SelectedIndex = start;
+            nav.SelectedIndex = start;
             if (updated)
                 DarkBox.Show("Updated to v" + AppVersion.Installed + ". The replaced files are in the update-backups folder.",
                              "TORRINIX Launcher");
@@ -86,8 +86,8 @@ internal class MainForm : Form
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         // Handled in ProcessCmdKey so the shortcut works whichever child control has focus.
-        if (keyData == (Keys.Control | Keys.Tab)) { tc.Next(1); return true; }
-        if (keyData == (Keys.Control | Keys.Shift | Keys.Tab)) { tc.Next(-1); return true; }
+        if (keyData == (Keys.Control | Keys.Tab)) { nav.Next(1); return true; }
+        if (keyData == (Keys.Control | Keys.Shift | Keys.Tab)) { nav.Next(-1); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 }

@@ -79,9 +79,9 @@ public static class Setup
                 }
                 // The package's file name, not anything read from inside it, names the target
                 // folder.
-                string titleId = Path.GetFileName(p);
-                pkg.Extract(Path.Combine(Paths.Dlc, titleId));
-                Costumes.WriteHeader(titleId, null);
+                string packageName = Path.GetFileName(p);
+                pkg.Extract(Path.Combine(Paths.Dlc, packageName));
+                Costumes.WriteHeader(packageName, null);
                 imported++;
             }
             catch (InvalidDataException e) when (e.Message == "not an STFS package")

@@ -267,8 +267,8 @@ public static class Updater
                 done.Add((dst, bak));
                 Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
                 using (Stream src = e.Open())
-                using (FileStream out_ = File.Create(dst + ".new"))
-                    src.CopyTo(out_);
+                using (FileStream output = File.Create(dst + ".new"))
+                    src.CopyTo(output);
                 File.Move(dst + ".new", dst); // same directory → atomic per file
                 res.Log.Add((bak == null ? "added    " : "replaced ") + rel);
                 if (rel.Equals(LauncherName, StringComparison.OrdinalIgnoreCase)

@@ -18,7 +18,7 @@ namespace TalnoTra.Tabs
     {
         private const int CardW = 300;
         private const int PicH = 200;
-        float k = 1f; int S(int px) => (int)Math.Round(px * k);
+        float scale = 1f; int S(int px) => (int)Math.Round(px * scale);
 
         [DllImport("uxtheme.dll", EntryPoint = "SetWindowTheme", CharSet = CharSet.Unicode)]
         static extern int SetWindowTheme(IntPtr hwnd, string app, string? idList);
@@ -116,7 +116,7 @@ namespace TalnoTra.Tabs
         {
             // Sizes set in the constructor used a scale of 1. They are set again here at the real
             // scale, e.g. S(30) is 45 at 1.5.
-            k = Theme.Scale;
+            scale = Theme.Scale;
             divas.Width = S(220); divas.ItemHeight = S(30);
             bar.Height = S(46);
             head.Height = S(44);

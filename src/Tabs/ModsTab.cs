@@ -68,11 +68,11 @@ public class ModsTab : ILauncherTab
                 }
                 state.Enabled = list.GetItemChecked(i);
             }
-            var ini = new Toml();
-            ini.Set("mods_enabled", master.Checked);
+            var toml = new Toml();
+            toml.Set("mods_enabled", master.Checked);
             // The switch is saved before costumes are applied, so it stays written even if
             // Costumes.Apply throws.
-            ini.Save();
+            toml.Save();
             var notes = Costumes.Apply(cfg, master.Checked);
             // OnShown reloads the config, rescans and resets info, so the notes must be set after
             // it.

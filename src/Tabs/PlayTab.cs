@@ -333,10 +333,10 @@ public class PlayTab : ILauncherTab
         // install lacks it.
         try
         {
-            var soFar = new Toml();
+            var toml = new Toml();
             // The key is added only when absent, so a value already in the toml is kept. A failure
             // is only logged and the launch goes on.
-            if (soFar.Get("readback_resolve") == null) { soFar.SetStr("readback_resolve", "some"); soFar.Save(); }
+            if (toml.Get("readback_resolve") == null) { toml.SetStr("readback_resolve", "some"); toml.Save(); }
         }
         catch (Exception e) { NativeRenderer.Log("could not add readback_resolve to the toml: " + e.Message); }
         try

@@ -130,8 +130,8 @@ public class SavesTab : ILauncherTab
             { info.Text = "No savegame.txt yet. Start the game, save once in the game, then quit."; return; }
 
             var lines = new List<string>();
-            var bad = new List<(string p, SaveState s)>();     // the game reads these
-            var ok = new List<(string p, DateTime t)>();
+            var gameSaves = new List<(string p, SaveState s)>();     // the game reads these
+            var validCopies = new List<(string p, DateTime t)>();
             foreach (var p in saves)
             {
                 var st = State(File.ReadAllBytes(p));
@@ -142,12 +142,12 @@ public class SavesTab : ILauncherTab
                 string rel = Path.GetRelativePath(Paths.Root, p);
                 lines.Add((profile ? "game save" : "other copy (not read by the game)")
                           + $": {rel}\n    {st}, {File.GetLastWriteTime(p):yyyy-MM-dd HH:mm}");
-                // bad holds every game-read save with its state, Ok included. Other copies are
+                // gameSaves holds every game-read save with its state, Ok included. Other copies are
                 // kept only when valid, as sources for repair 2.
-                if (profile) bad.Add((p, st));
-                else if (st == SaveState.Ok) ok.Add((p, File.GetLastWriteTime(p)));
+                if (profile) gameSaves.Add((p, st));
+                else if (st == SaveState.Ok) validCopies.Add((p, File.GetLastWriteTime(p)));
             }
-            if (bad.Count == 0) lines.Add("No game save yet: start the game, save once in the game, then quit.");
+            if (gameSaves.Count == 0) lines.Add("No game save yet: start the game, save once in the game, then quit.");
             DarkBox.Show(string.Join("\n", lines), "TORRINIX Launcher - saves",
                 MessageBoxButtons.OK, MessageBoxIcon.None);
 
@@ -165,7 +165,7 @@ public class SavesTab : ILauncherTab
             }
 
             // 1) wrong checksum: recompute it, with a backup
-            foreach (var (p, _) in bad.Where(o => o.s == SaveState.BadChecksum))
+            foreach (var (p, _) in gameSaves.Where(o => o.s == SaveState.BadChecksum))
             {
                 if (DarkBox.Show($"{Path.GetRelativePath(Paths.Root, p)} has a wrong checksum (the game may reject it).\n" +
                                  "Recompute it? A backup is made first. Close the game first.",
@@ -179,10 +179,10 @@ public class SavesTab : ILauncherTab
             }
 
             // 2) empty save where the game reads it + the newest valid copy elsewhere
-            var latest = ok.OrderByDescending(x => x.t).FirstOrDefault();
+            var latest = validCopies.OrderByDescending(x => x.t).FirstOrDefault();
             if (latest.p != null)
             {
-                foreach (var (p, _) in bad.Where(o => o.s == SaveState.Empty))
+                foreach (var (p, _) in gameSaves.Where(o => o.s == SaveState.Empty))
                 {
                     if (DarkBox.Show($"The game save {Path.GetRelativePath(Paths.Root, p)} is empty, but a valid save sits where the game does not read it:\n" +
                                      $"{Path.GetRelativePath(Paths.Root, latest.p)} ({latest.t:yyyy-MM-dd HH:mm}).\n" +
