@@ -36,7 +36,7 @@ public static class Attire
         var set = new HashSet<int>();
         if (!Directory.Exists(Paths.Dlc)) return set;
         // A mod counts only when cos.dat holds an integer id and an "e<id>" folder sits beside it.
-        foreach (var d in Directory.GetDirectories(Paths.Dlc, "RRXXMOD0*"))
+        foreach (var d in Directory.GetDirectories(Paths.Dlc, Costumes.Prefix + "*"))
         {
             var dat = System.IO.Path.Combine(d, "cos.dat");
             if (File.Exists(dat) && int.TryParse(File.ReadAllText(dat).Trim(), out var id)

@@ -286,7 +286,7 @@ public static class ModPack
             LogDetail("no savegame.txt found anywhere under " + Paths.Saves);
             return "One more step: start the game, save once in the game (any save), then quit. The launcher finishes the mod pack by itself after you quit.";
         }
-        var regions = File.ReadAllBytes(Path.Combine(Paths.Root, rec.PackPath!));
+        var regions = File.ReadAllBytes(Path.Combine(Paths.Root, rec.PackPath));
         if (!RegionsFit(p, regions.Length)) throw new InvalidDataException("The pack's save regions do not fit the savegame.");
         int done = 0, already = 0;
         var skipped = new List<string>();
@@ -300,7 +300,7 @@ public static class ModPack
             if (cur.Length != p.SavegameSize) { skipped.Add($"{rel}: {cur.Length} bytes, expected {p.SavegameSize}"); continue; }
             // A usable save starts with its own length as a big-endian uint32 and ends with the
             // checksum of everything before it.
-            if ((long)ReadBE(cur, 0) != cur.Length || ReadBE(cur, cur.Length - 4) != SaveChecksum(cur)) { skipped.Add($"{rel}: header or checksum is not a valid save"); continue; }
+            if (ReadBE(cur, 0) != cur.Length || ReadBE(cur, cur.Length - 4) != SaveChecksum(cur)) { skipped.Add($"{rel}: header or checksum is not a valid save"); continue; }
             var before = new MemoryStream();
             int ofs = 0;
             // The old bytes of each region are collected and the new ones copied in, both in
@@ -404,8 +404,7 @@ public static class ModPack
         {
             // The region layout comes from save-layout.json beside the backups, not from the
             // record.
-            var layout = rec.Saves.Count > 0 ? ReadSaveLayout(rec) : null;  // the layout stored with this pack; without it no region is restored
-            var regions = layout ?? new List<Region>();
+            var regions = ReadSaveLayout(rec) ?? new List<Region>();  // the layout stored with this pack; without it no region is restored
             int n = 0;
             foreach (var s in rec.Saves)
             {

@@ -79,7 +79,7 @@ namespace TalnoTra.Tabs
 
             // A thin strip above the cards: the 4 colour buttons you pick an outfit into.
             colourBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, BackColor = Bg, Padding = new Padding(12, 4, 0, 0) };
-            for (int c = 0; c < 4; c++)
+            for (int c = 0; c < Attire.Colours; c++)
             {
                 int ci = c;
                 // The for variable is shared by every lambda, so each button captures its own copy
@@ -176,7 +176,7 @@ namespace TalnoTra.Tabs
             => outfits.Where(o => o.Edit == s.Edit || o.Edit == 0 && o.FromMod).ToList();
 
         /// <summary>The game keeps 4 costumes per slot, but a slot with more, or one borrowing from the others, gives you extra ones.</summary>
-        bool Editable(Attire.Slot s) => Own(s).Count > 4 || showAll.Checked;
+        bool Editable(Attire.Slot s) => Own(s).Count > Attire.Colours || showAll.Checked;
 
         void DrawDiva(object? sender, DrawItemEventArgs e)
         {
@@ -257,7 +257,7 @@ namespace TalnoTra.Tabs
             bool isDefault = s.Default == o.Id;
             // The colour indices (0–3) that hold this outfit. This relies on a wear array always
             // having 4 entries.
-            var inWear = wear == null ? new List<int>() : Enumerable.Range(0, 4).Where(c => wear[c] == o.Id).ToList();
+            var inWear = wear == null ? new List<int>() : Enumerable.Range(0, Attire.Colours).Where(c => wear[c] == o.Id).ToList();
             bool changed = pending.ContainsKey(s.Edit) && inWear.Count > 0;
             var border = changed ? Accent : inWear.Count > 0 ? Now : Line;
 
@@ -347,7 +347,7 @@ namespace TalnoTra.Tabs
             // Start from what the slot wears now, or from the picked id in all four colours if
             // nothing is known. Clone so the current array is never edited in place. Example:
             // current [5,5,6,6], colour index 2, pick 8 gives [5,5,8,6].
-            var next = (int[])(Wearing(s.Edit) ?? Enumerable.Repeat(id, 4).ToArray()).Clone();
+            var next = (int[])(Wearing(s.Edit) ?? Enumerable.Repeat(id, Attire.Colours).ToArray()).Clone();
             next[c] = id;
             // A pick that lands back on the saved set drops the pending entry, so the slot stops
             // showing as changed.

@@ -156,8 +156,7 @@ public class PlayTab : ILauncherTab
         if (manual) updInfo.Text = "Checking...";
         try
         {
-            var rel = await Updater.FetchLatest();
-            latest = rel;
+            latest = await Updater.FetchLatest();
             if (latest.IsNewer)
             {
                 updText.Text = $"Update available: v{latest.Version} (you have v{AppVersion.Installed})";
@@ -298,9 +297,7 @@ public class PlayTab : ILauncherTab
         {
             // Headless passes no question, so no dialog opens when nobody is at the window.
             Func<bool>? ask = Headless ? null : () =>
-                DarkBox.Show("The native renderer could not start on this PC: the graphics card or its driver can't run it.\n\n" +
-                    "The game is starting again on the Emulated renderer.\n\n" +
-                    "Use Emulated from now on? (Yes = Settings go back to Emulated. No = try Native again next time.)",
+                DarkBox.Show(NativeRenderer.DeviceFailedText,
                     "TORRINIX Launcher - native renderer", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
             var emu = NativeRenderer.WaitAndFallBack(Started, ask);
             // From here on, the waits follow the emulated process that replaced the native one.
